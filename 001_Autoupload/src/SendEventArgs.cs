@@ -1,0 +1,16 @@
+using System;
+
+namespace Autoupload
+{
+  /// <summary>
+  /// Progress message for sending; Progress and IsUpload default to 0 and false.
+  /// </summary>
+  public class SendEventArgs : EventArgs
+  {
+    public SendEventArgs(string message, int progress = 0, bool isupload = false) { Message = message; Progress = progress; IsUpload = isupload; }
+
+    public string Message { get; private set; }
+    public int Progress { get; private set; }
+    public bool IsUpload { get; private set; }
+  }
+}
