@@ -637,7 +637,7 @@ namespace Autoupload
                     }
                     string relativepath = "";
                     if (filename.DirectoryName.Length >= LocalWebPath.Length)
-                        relativepath = filename.DirectoryName.Substring(LocalWebPath.Length);
+                        relativepath = filename.DirectoryName.Substring(LocalWebPath.Length).Replace(Path.DirectorySeparatorChar, '\\');
                     if (relativepath.StartsWith("\\"))
                         relativepath = relativepath.Remove(0, 1);
 

@@ -2,6 +2,8 @@ using System;
 
 namespace Autoupload
 {
+  public delegate void ReceiveEventHandler(object sender, ReceiveEventArgs e);
+
   /// <summary>
   /// Progress message for receiving; Progress and IsDownload default to 0 and false when omitted.
   /// </summary>

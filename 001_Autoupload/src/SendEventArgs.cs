@@ -2,6 +2,8 @@ using System;
 
 namespace Autoupload
 {
+  public delegate void SendEventHandler(object sender, SendEventArgs e);
+
   /// <summary>
   /// Progress message for sending; Progress and IsUpload default to 0 and false.
   /// </summary>

@@ -116,9 +116,9 @@ namespace Xliff
                 }
 
                 StudyName = fileElement.Attribute("original").Value;
-                // The original attribute is expected to contain ".brasatec"; those four characters are
-                // cut out at their first occurrence, and Save appends them again.
-                StudyName = StudyName.Remove(StudyName.IndexOf(".brasatec"), 4);
+                // The original attribute is expected to contain ".brasatec"; that extension is cut
+                // out at its first occurrence, and Save appends it again.
+                StudyName = StudyName.Remove(StudyName.IndexOf(".brasatec"), ".brasatec".Length);
 
                 XElement body = fileElement.Elements().First(x => x.Name.LocalName == "body");
 
