@@ -5,6 +5,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading.Tasks;
 using Autoupload;
 using Xunit;
 
@@ -19,10 +20,11 @@ namespace Tests
         {
             public readonly StringBuilder Messages = new StringBuilder();
             public string[] Boxes;
+            public Action<string> Seen = m => { };
 
             public void SendHandler(string message, int progress, bool isupload) { }
             public void ReceiveHandler(string message, int progress, bool isdownload) { }
-            public void MessageHandler(string message) { lock (Messages) Messages.Append(message); }
+            public void MessageHandler(string message) { lock (Messages) Messages.Append(message); Seen(message); }
         }
 
         readonly Servers servers;
@@ -61,9 +63,10 @@ namespace Tests
         }
 
         Callback Upload(string remote, FTPType type = FTPType.FTP, AutoUpload upload = null, string password = Servers.Password, int port = 0,
-            bool commonCgi = false, bool passive = true, Servers on = null)
+            bool commonCgi = false, bool passive = true, Servers on = null, Action<string> seen = null)
         {
             var callback = new Callback();
+            callback.Seen = seen ?? callback.Seen;
             string[] kinds = { "ftp", "ftps", "sftp" };
             callback.Boxes = Windows.Answer(() => (upload ?? new AutoUpload()).UploadStudy7(callback, "127.0.0.1", Servers.User, password, "demo", web, remote,
                 (port == 0 ? (on ?? servers).Ports[kinds[(int)type]] : port).ToString(), commonCgi, (int)type, passive, passive ? "" : "50000", passive ? "" : "50100")).ToArray();
@@ -156,7 +159,7 @@ namespace Tests
         }
 
         [Fact]
-        public void CancelStopsAtTheConnection()
+        public void CancelStopsOneUpload()
         {
             var upload = new AutoUpload();
             upload.Cancel();
@@ -166,6 +169,27 @@ namespace Tests
             Assert.Single(callback.Boxes);
             Assert.DoesNotContain("Initializing", callback.Messages.ToString());
             Assert.False(Directory.Exists(Remote("cancelled")));
+
+            // A cancel while the files go up stops them, and the next upload runs in full.
+            callback = Upload("/cancelled", upload: upload, seen: m => { if (m.StartsWith("Attempting")) upload.Cancel(); });
+
+            Assert.Equal("Autoupload", Assert.Single(callback.Boxes));
+            Assert.False(File.Exists(Remote("cancelled", "index.html")));
+            Assert.EndsWith("Finished." + Environment.NewLine, Upload("/cancelled", upload: upload).Messages.ToString());
+            Assert.True(File.Exists(Remote("cancelled", "index.html")));
+        }
+
+        [Fact]
+        public async Task FileThatCannotBeSentEndsTheUpload()
+        {
+            Directory.CreateDirectory(Remote("blocked", "index.html"));
+
+            Task<Callback> upload = Task.Run(() => Upload("/blocked"));
+
+            Assert.Same(upload, await Task.WhenAny(upload, Task.Delay(TimeSpan.FromMinutes(1))));
+            Callback callback = await upload;
+            Assert.Single(callback.Boxes);
+            Assert.EndsWith("failed." + Environment.NewLine, callback.Messages.ToString());
         }
 
         [Fact]

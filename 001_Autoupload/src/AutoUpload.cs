@@ -36,7 +36,7 @@ namespace Autoupload
         {
             return ftp.ChmodFailure;
         }
-        private bool m_bIsCancelled = false;
+        private volatile bool m_bIsCancelled = false;
         private Regex m_rIsQST;
         private string m_strWorkingRemotePath;
         public SendEventHandler
@@ -224,7 +224,7 @@ namespace Autoupload
                                 }
                                 int iread = fsInfile.Read(buff, read, buff.Length - read);
                                 read += iread;
-                                csZip.Write(buff, 0, iread);
+                                csZip.Write(buff, read - iread, iread);
 
                             }
                             while (fsInfile.Position < fsInfile.Length);
@@ -325,6 +325,7 @@ namespace Autoupload
             }
             finally
             {
+                m_bIsCancelled = false;
                 ftp.Quit();
             }
             return true;
@@ -383,8 +384,7 @@ namespace Autoupload
                 int poolcount = Math.Min(8, oUploadFiles.Count);
                 //start up the connections
                 for (int th = 1;th < poolcount;th++){
-                    CUploadTask oFileInfo = null;
-                    oFileInfo = CUploadTask.StartNew(() =>
+                    CUploadTask.StartNew(() =>
                         {
                             IFTP newconn = null;  
                             try
@@ -400,13 +400,13 @@ namespace Autoupload
                                     lock (oFiles)
                                     {
                                         aoftp.Add(newconn);
-                                        oFiles.Add(oFileInfo);
+                                        oFiles.Add(CUploadTask.StartNew(() => { }));
                                     }
                                 }
                             }
                             catch
                             {
-                   
+                                if (newconn != null) newconn.Quit();
                             }
 
                         });
@@ -428,8 +428,11 @@ namespace Autoupload
                                 break;
                             }
                             if (aoftp[k] != ftp) aoftp[k].Quit();
-                            oFiles.RemoveAt(k);
-                            aoftp.RemoveAt(k);
+                            lock (oFiles)
+                            {
+                                oFiles.RemoveAt(k);
+                                aoftp.RemoveAt(k);
+                            }
 
                         }
                         if (!error)
@@ -448,8 +451,11 @@ namespace Autoupload
                         if (idx == 0)
                         {
                             strError = oFiles[0].Exception.InnerException.Message;
-                            oFiles.RemoveAt(0);
-                            aoftp.RemoveAt(0);
+                            lock (oFiles)
+                            {
+                                oFiles.RemoveAt(0);
+                                aoftp.RemoveAt(0);
+                            }
                             while (oFiles.Count > 0)
                             {
                                 idx = CUploadTask.WaitAny(oFiles);
@@ -459,8 +465,11 @@ namespace Autoupload
                                     aoftp[idx].Quit();
                                 }
                                 catch(Exception) {}
-                                oFiles.RemoveAt(idx);
-                                aoftp.RemoveAt(idx);
+                                lock (oFiles)
+                                {
+                                    oFiles.RemoveAt(idx);
+                                    aoftp.RemoveAt(idx);
+                                }
 
                             }
                             ftp.SendEvent -= oSendHandler;
@@ -476,8 +485,11 @@ namespace Autoupload
                                aoftp[idx].Quit();
                            }
                            catch (Exception){}
-                            oFiles.RemoveAt(idx);
-                            aoftp.RemoveAt(idx);
+                            lock (oFiles)
+                            {
+                                oFiles.RemoveAt(idx);
+                                aoftp.RemoveAt(idx);
+                            }
 
                         }
                     }
@@ -491,7 +503,9 @@ namespace Autoupload
                         MessageHandler(((uploadfile.UploadAction == "create") ? "Uploading " : "Updating ") + uploadfile.RemoteFile + Environment.NewLine);
 
 
-                        oFiles[idx] = CUploadTask.StartNew(() =>
+                        // The connection is taken here, before a later removal can shift the list.
+                        IFTP newconn = aoftp[idx];
+                        lock (oFiles) oFiles[idx] = CUploadTask.StartNew(() =>
                             {
                                 FileInfo oFile = null;
                                 try
@@ -504,8 +518,10 @@ namespace Autoupload
                                         }
                                         return;
                                     }
-                                    
-                                    IFTP newconn = aoftp[idx];
+                                    if (m_bIsCancelled)
+                                    {
+                                        throw new Exception("Autoupload");
+                                    }
                                     oFile = new FileInfo(Path.Combine(Path.GetTempPath(), uploadfile.FileCksum));
                                     using (oFile.OpenWrite()) { }
 
@@ -519,7 +535,10 @@ namespace Autoupload
                                     lock (oQFiles)
                                     {
                                         oQFiles.Enqueue(uploadfile);
-                                    }                                
+                                    }
+                                    // The file goes to another connection; this one is dropped, and a
+                                    // failure on the first connection ends the upload.
+                                    throw;
                                 }
                                 finally
                                 {
