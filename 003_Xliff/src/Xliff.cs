@@ -200,6 +200,8 @@ namespace Xliff
 
         public void Save(string fileName)
         {
+            XmlTextWriter textWriter = null;
+
             try
             {
                 FileInfo tgtFile = new FileInfo(fileName);
@@ -211,26 +213,28 @@ namespace Xliff
                     tgtFile.Delete();
                 }
 
-                XmlTextWriter textWriter = new XmlTextWriter(tgtFile.OpenWrite(), Encoding.UTF8);
+                textWriter = new XmlTextWriter(tgtFile.OpenWrite(), Encoding.UTF8);
                 XNamespace ns = "http://www.w3.org/2001/XMLSchema-instance";
+                // The elements are in the XLIFF namespace that the xmlns attribute declares.
+                XNamespace xl = "urn:oasis:names:tc:xliff:document:1.2";
 
-                XElement xliff = new XElement("xliff",
+                XElement xliff = new XElement(xl + "xliff",
                     new XAttribute("version", "1.2"),
                     new XAttribute("xmlns", "urn:oasis:names:tc:xliff:document:1.2"),
                     new XAttribute(XNamespace.Xmlns + "xsi", ns),
                     new XAttribute(ns + "schemaLocation", "urn:oasis:names:tc:xliff:document:1.2 xliff-core-1.2-transitional.xsd"),
-                    new XElement("file",
+                    new XElement(xl + "file",
                         new XAttribute("datatype", "html"),
                         new XAttribute("original", StudyName + ".brasatec"),
                         new XAttribute("source-language", SourceLanguage),
                         new XAttribute("target-language", TargetLanguage),
-                        new XElement("body",
+                        new XElement(xl + "body",
                         from item in m_transUnits
-                        select new XElement("trans-unit",
+                        select new XElement(xl + "trans-unit",
                             new XAttribute("id", item.Key),
                             new XAttribute("approved", "no"),
-                        new XElement("source", item.Value[0].Trim()),
-                            new XElement("target", item.Value[1].Trim())
+                        new XElement(xl + "source", item.Value[0].Trim()),
+                            new XElement(xl + "target", item.Value[1].Trim())
                         )
                         )
                         )
@@ -247,6 +251,12 @@ namespace Xliff
                 // Failures are reported only in a message box; Save has no return value for the
                 // caller to check.
                 MessageBox.Show(String.Format("{0}. {1}", ex.Source, ex.Message), "", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+            }
+            finally {
+                if (textWriter != null)
+                {
+                    textWriter.Close();
+                }
             }
         }
 
@@ -311,6 +321,7 @@ namespace Xliff
                         sb.Append(args.Message);
                     }
                     XmlSchema schema = XmlSchema.Read(stream, new ValidationEventHandler(handler));
+                    stream.Close();
                     schemaSet.Add(schema);
                 }
 
